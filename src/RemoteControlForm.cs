@@ -209,7 +209,12 @@ namespace WiiKoonekt
 
 		private void mnuSearch_Click(object sender, System.EventArgs e)
 		{
-			
+			BluetoothDeviceInfo[] peripheriques = ServBT.RecherchePeripheriques();
+			if (peripheriques == null) return;
+			// Each device shown by its name, with its address as the value that Connect reads.
+			cmbDevices.DisplayMember = "DeviceName";
+			cmbDevices.ValueMember = "DeviceAddress";
+			cmbDevices.DataSource = peripheriques;
 		}
 
 		private void mnuConnect_Click(object sender, System.EventArgs e)

@@ -129,6 +129,13 @@ namespace WiiKoonekt
 			this.rechercheEnCours = false;
 		}
 
+        // The devices in range, or null while Bluetooth isn't running.
+        public InTheHand.Net.Sockets.BluetoothDeviceInfo[] RecherchePeripheriques()
+        {
+            if (!btActif) return null;
+            return bc.DiscoverDevices(10,3);
+        }
+
         private void ConnecterClientBT(InTheHand.Net.Sockets.BluetoothDeviceInfo clientBT)
 		{
 			// Refresh first, so the name and Connected reflect the device now.
