@@ -70,7 +70,7 @@ namespace InTheHand.Net.Sockets
 {
 	public class BluetoothClient
 	{
-		// Returns at once; a real inquiry lasts inquiryLength.
+		// The search returns at once; the second argument is not used.
 		public BluetoothDeviceInfo[] DiscoverDevices(int maxDevices, int inquiryLength)
 		{
 			List<BluetoothDeviceInfo> found = new List<BluetoothDeviceInfo>();
