@@ -117,14 +117,15 @@ namespace InTheHand.Net.Sockets
 		public void SetServiceState(Guid service, bool state)
 		{
 			List<Guid> services = BluetoothRadio.Services[DeviceAddress];
-			bool connects = state && !services.Contains(service) && service == BluetoothService.HumanInterfaceDevice;
-			services.Remove(service);
+			bool wasEnabled = services.Remove(service);
 			if (state)
 				services.Add(service);
-			if (connects)
-				BluetoothRadio.Connections.Add(DeviceAddress);
-			else if (!state && service == BluetoothService.HumanInterfaceDevice)
+			if (service != BluetoothService.HumanInterfaceDevice)
+				return;
+			if (!state)
 				BluetoothRadio.Connections.Remove(DeviceAddress);
+			else if (!wasEnabled)
+				BluetoothRadio.Connections.Add(DeviceAddress);
 		}
 
 		// Two infos of one address are the same device.
