@@ -102,7 +102,7 @@ namespace WiiKoonekt
 			Status("Recherche périphériques Bluetooth en cours ...");
 			
 			// Blocks until the inquiry ends.
-			bdi=bc.DiscoverDevices(10,3);
+			bdi=RecherchePeripheriques();
 			System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default ;
 			
 			if (bdi.Length == 0) 

@@ -76,17 +76,18 @@ namespace InTheHand.Net.Sockets
 			List<BluetoothDeviceInfo> found = new List<BluetoothDeviceInfo>();
 			foreach (string[] device in BluetoothRadio.DevicesInRange())
 				if (found.Count < maxDevices)
-					found.Add(new BluetoothDeviceInfo(device[0]));
+					found.Add(new BluetoothDeviceInfo(device[0], device[1]));
 			return found.ToArray();
 		}
 	}
 
 	public class BluetoothDeviceInfo
 	{
-		internal BluetoothDeviceInfo(string address)
+		internal BluetoothDeviceInfo(string address, string name)
 		{
 			DeviceAddress = address;
-			Refresh();
+			DeviceName = name;
+			Connected = BluetoothRadio.Connections.Contains(address);
 		}
 
 		public string DeviceAddress { get; private set; }
