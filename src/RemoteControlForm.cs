@@ -28,6 +28,8 @@ namespace WiiKoonekt
 		#endregion
 		
 		private ServiceBT ServBT;
+		// The search that Search and Connect runs off the UI thread.
+		private Thread oThread;
 		
 		//status du composant réseau
 		private delegate void InvokeStatus(string message);
@@ -43,6 +45,10 @@ namespace WiiKoonekt
 		/// </summary>
 		protected override void Dispose( bool disposing )
 		{
+			if( disposing && components != null )
+			{
+				components.Dispose();
+			}
 			base.Dispose( disposing );
 		}
 
@@ -203,12 +209,15 @@ namespace WiiKoonekt
 		private void mnuSC_Click(object sender, System.EventArgs e)
 		{
 			// Discovery blocks, so it runs off the UI thread and Status carries its messages back.
-			Thread oThread = new Thread(new ThreadStart(ServBT.RechercheBluetooth));
+			// No second search starts while this one runs, from this menu or from Search.
+			if (oThread != null && oThread.IsAlive) return;
+			oThread = new Thread(new ThreadStart(ServBT.RechercheBluetooth));
 			oThread.Start();
 		}
 
 		private void mnuSearch_Click(object sender, System.EventArgs e)
 		{
+			if (oThread != null && oThread.IsAlive) return;
 			BluetoothDeviceInfo[] peripheriques = ServBT.RecherchePeripheriques();
 			if (peripheriques == null) return;
 			// Each device shown by its name, with its address as the value that Connect reads.

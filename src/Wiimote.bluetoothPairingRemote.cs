@@ -105,6 +105,12 @@ namespace WiiKoonekt
 			bdi=RecherchePeripheriques();
 			System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Default ;
 			
+			// A search that failed has said so, and the timer runs again.
+			if (bdi == null)
+			{
+				this.rechercheEnCours = false;
+				return;
+			}
 			if (bdi.Length == 0) 
 				Status("Aucun client BT trouvé");
 			
@@ -129,11 +135,20 @@ namespace WiiKoonekt
 			this.rechercheEnCours = false;
 		}
 
-        // The devices in range, or null while Bluetooth isn't running.
+        // The devices in range, or null while Bluetooth isn't running or when the search fails,
+        // the radio turned off for one.
         public InTheHand.Net.Sockets.BluetoothDeviceInfo[] RecherchePeripheriques()
         {
             if (!btActif) return null;
-            return bc.DiscoverDevices(10,3);
+            try
+            {
+                return bc.DiscoverDevices(10,3);
+            }
+            catch(Exception ex)
+            {
+                Status("Recherche impossible : " + ex.Message);
+                return null;
+            }
         }
 
         private void ConnecterClientBT(InTheHand.Net.Sockets.BluetoothDeviceInfo clientBT)

@@ -2,7 +2,8 @@
 // the members that WiiKoonekt calls. The devices in range are the lines of the text file that
 // the environment variable BLUETOOTH_DEVICES names, "address;name", with a third field "paired"
 // for a device that the radio remembers from an earlier pairing. The file is read afresh on each
-// search and Refresh, so deleting a line is a device switched off.
+// search and Refresh, so deleting a line is a device switched off, and deleting the file the
+// radio turned off.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -122,6 +122,33 @@ namespace WiiKoonekt.Tests
 			File.WriteAllLines(devices, new[] { "31;Casque" });
 			SearchAndConnect();
 			Assert.Equal("Aucune Wiimote trouvée", Status);
+
+			// The radio turned off: the search says so and lets the clock run again.
+			File.Delete(devices);
+			SearchAndConnect();
+			Assert.StartsWith("Recherche impossible : ", Status);
+			Assert.False(ServBT.getRechercheEnCours());
+		}
+
+		[Fact]
+		public void SearchAndConnectStartsNoSecondSearchWhileOneRuns()
+		{
+			Open("23;Nintendo RVL-CNT-01", "24;Casque");
+			// The window redraws the status bar for each status while the search waits for it: at
+			// this one, the search has found its devices and still runs.
+			Field<StatusBar>("stBar").Invalidated += delegate
+			{
+				if (Status != "Connexion Wiimote en cours ...") return;
+				File.WriteAllLines(devices, new[] { "23;Nintendo RVL-CNT-01", "25;Nintendo RVL-CNT-01" });
+				Click("mnuSC");
+			};
+			SearchAndConnect();
+			for (int i = 0; i < 50; i++)
+			{
+				Application.DoEvents();
+				Thread.Sleep(10);
+			}
+			Assert.Single(ServBT.getListeClient());
 		}
 
 		[Fact]
@@ -164,6 +191,10 @@ namespace WiiKoonekt.Tests
 			Click("mnuConnect");
 			Assert.DoesNotContain(cmbDevices, form.Controls.Cast<Control>());
 			Assert.Equal(Color.PaleGreen, form.BackColor);
+
+			File.Delete(devices);
+			Click("mnuSearch");
+			Assert.StartsWith("Recherche impossible : ", Status);
 			form.Dispose();
 
 			// Without a radio, Search does nothing.
