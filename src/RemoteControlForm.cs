@@ -184,7 +184,7 @@ namespace WiiKoonekt
 			this.Icon = null;
 			this.Menu = this.mainMenu1;
 			this.Name = "RemoteControlForm";
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.RemoteControlForm_Load);
 			this.KeyUp += new System.Windows.Forms.KeyEventHandler(this.RemoteControlForm_KeyUp);
 			((System.ComponentModel.ISupportInitialize)(this.stPan)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.stCon)).EndInit();
@@ -201,7 +201,7 @@ namespace WiiKoonekt
 		}
 		#endregion
 		
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void RemoteControlForm_Load(object sender, System.EventArgs e)
 		{
 			ServBT = new ServiceBT(this);
 		}
